@@ -31,6 +31,8 @@ namespace ObleRio.ServerUnvanKitabca
         private readonly TextBox _ssh = new TextBox();
         private readonly TextBox _note = new TextBox();
         private List<ServerRec> _all = new List<ServerRec>();
+        // Set when the store could not be read; the list shown instead is then not saved over it.
+        private Exception _loadError;
         private string _store = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "ObleRio", "ServerUnvanKitabca", "servers.tsv");
 
@@ -109,11 +111,11 @@ namespace ObleRio.ServerUnvanKitabca
 
         private void Clear()
         {
-            _name.Text = _ip.Text = _role.Text = _os.Text = _rdp.Text = _ssh.Text = _note.Text = "";
             _grid.ClearSelection();
             // Clearing the current cell makes Selected return null, so the next save appends a new
             // record instead of overwriting one.
             _grid.CurrentCell = null;
+            _name.Text = _ip.Text = _role.Text = _os.Text = _rdp.Text = _ssh.Text = _note.Text = "";
         }
 
         private void SaveCurrent()
@@ -125,9 +127,9 @@ namespace ObleRio.ServerUnvanKitabca
             if (r == null) { r = new ServerRec(); _all.Add(r); }
             r.Name = _name.Text.Trim(); r.Ip = _ip.Text.Trim(); r.Role = _role.Text.Trim();
             r.Os = _os.Text.Trim(); r.Rdp = _rdp.Text.Trim(); r.Ssh = _ssh.Text.Trim(); r.Note = _note.Text.Trim();
-            SaveStore();
-            Render();
-            Status = "Saxlanıldı: " + r.Name;
+            bool saved = SaveStore();
+            Render(r);
+            if (saved) Status = "Saxlanıldı: " + r.Name;
         }
 
         private ServerRec Selected()
@@ -158,10 +160,11 @@ namespace ObleRio.ServerUnvanKitabca
             _os.Text = r.Os; _rdp.Text = r.Rdp; _ssh.Text = r.Ssh; _note.Text = r.Note;
         }
 
-        private void Render()
+        private void Render(ServerRec keep = null)
         {
             // A full rebuild: the grid holds only rows that match the filter, each tagged with the
-            // record it shows.
+            // record it shows. The given record, else the current one, stays current.
+            keep = keep ?? Selected();
             _grid.Rows.Clear();
             string q = _search.Text.Trim();
             foreach (var r in _all)
@@ -171,6 +174,7 @@ namespace ObleRio.ServerUnvanKitabca
                     continue;
                 int i = _grid.Rows.Add(new object[] { r.Name, r.Ip, r.Role, r.Os, r.Rdp, r.Ssh, r.Note });
                 _grid.Rows[i].Tag = r;
+                if (r == keep) _grid.CurrentCell = _grid.Rows[i].Cells[0];
             }
             // The first number counts rows after filtering, the second counts all records, e.g. "3
             // / 8 server".
@@ -194,22 +198,24 @@ namespace ObleRio.ServerUnvanKitabca
                             _all.Add(new ServerRec { Name = p[0], Ip = p[1], Role = p[2], Os = p[3], Rdp = p[4], Ssh = p[5], Note = p[6] });
                     }
                 }
-            } catch { }
+            } catch (Exception e) { _loadError = e; if (!Ky.ShotMode) Ky.Error(this, e, "Oxunmadı"); }
             Render();
             if (_all.Count == 0 && !Ky.ShotMode) Status = "Server yoxdur. \"Yeni\" ilə əlavə edin, və ya \"Nümunə\".";
         }
 
-        private void SaveStore()
+        private bool SaveStore()
         {
             try
             {
+                if (_loadError != null) throw _loadError;
                 Directory.CreateDirectory(Path.GetDirectoryName(_store));
                 var sb = new StringBuilder();
                 foreach (var r in _all)
                     sb.AppendLine(string.Join("\t", new[] { r.Name, r.Ip, r.Role, r.Os, r.Rdp, r.Ssh, r.Note }));
                 File.WriteAllText(_store, sb.ToString(), Encoding.UTF8);
+                return true;
             }
-            catch (Exception e) { Ky.Error(this, e, "Saxlanmadı"); }
+            catch (Exception e) { Ky.Error(this, e, "Saxlanmadı"); return false; }
         }
 
         private void ExportCsv()

@@ -50,21 +50,26 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J2_AddSavesANewRecord_ABlankNameIsRefused()
+        public void J2_AddSavesANewRecord_SavingAgainUpdatesIt_ABlankNameIsRefused()
         {
+            WriteStore(A);
             Start();
             Btn("Yeni").PerformClick();
             Fields[0].Text = "   ";
             Assert.Equal("Server adı mütləqdir.", Message(() => Btn("Saxla").PerformClick(), "OK"));
-            Assert.False(File.Exists(Store));
+            Assert.Equal(new[] { A }, File.ReadAllLines(Store));
 
             Fields[0].Text = " SRV-Ə ";
             Fields[1].Text = "10.1.2.3";
             Fields[6].Text = "qeyd";
             Btn("Saxla").PerformClick();
-            Assert.Equal(new[] { "SRV-Ə" }, Names);
+            Assert.Equal(new[] { "A", "SRV-Ə" }, Names);
             Assert.Equal("Saxlanıldı: SRV-Ə", _form.Status);
-            Assert.Equal(new[] { "SRV-Ə\t10.1.2.3\t\t\t\t\tqeyd" }, File.ReadAllLines(Store, Encoding.UTF8));
+            Assert.Equal(new[] { A, "SRV-Ə\t10.1.2.3\t\t\t\t\tqeyd" }, File.ReadAllLines(Store, Encoding.UTF8));
+
+            Fields[1].Text = "10.1.2.4";
+            Btn("Saxla").PerformClick();
+            Assert.Equal(new[] { A, "SRV-Ə\t10.1.2.4\t\t\t\t\tqeyd" }, File.ReadAllLines(Store, Encoding.UTF8));
         }
 
         [Fact]
@@ -97,13 +102,16 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J5_SearchKeepsMatchingRowsInAnyCase()
+        public void J5_SearchKeepsMatchingRowsInAnyCase_AndTheSelectedRecord()
         {
             Start();
             Btn("Nümunə").PerformClick();
+            Select(4);
             SearchBox.Text = "sql";
             Assert.Equal(new[] { "SRV-SQL", "SRV-PG" }, Names);
             Assert.Equal("2 / 8 server (axtarış: sql)", _form.Status);
+            Btn("Saxla").PerformClick();
+            Assert.Equal(new[] { "SRV-SQL", "SRV-PG" }, Names);
         }
 
         [Fact]
@@ -139,7 +147,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J8_RecordsComeBackOnTheNextStart_ShortLinesSkipped()
+        public void J8_RecordsComeBackOnTheNextStart_ShortLinesSkipped_AnUnreadableStoreIsKept()
         {
             Start();
             Fields[0].Text = "A";
@@ -153,6 +161,16 @@ namespace ObleRio.ServerUnvanKitabca.Tests
             Assert.Equal(new[] { "A" }, Names);
             Assert.Equal("1.1.1.1", Grid.Rows[0].Cells[1].Value);
             Assert.Equal("1 / 1 server", _form.Status);
+
+            _form.Close();
+            _form.Dispose();
+            var kept = File.ReadAllLines(Store);
+            using (new FileStream(Store, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.StartsWith("Oxunmadı", Message(Start, "OK"));
+            Fields[0].Text = "B";
+            Assert.StartsWith("Saxlanmadı", Message(() => Btn("Saxla").PerformClick(), "OK"));
+            Assert.NotEqual("Saxlanıldı: B", _form.Status);
+            Assert.Equal(kept, File.ReadAllLines(Store));
         }
 
         [Fact]
