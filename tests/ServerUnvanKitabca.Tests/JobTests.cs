@@ -250,7 +250,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         private TextBox SearchBox => All(_form).OfType<TextBox>().Single(t => t.Parent is FlowLayoutPanel);
         private Button Btn(string text) => All(_form).OfType<Button>().Single(b => b.Text.EndsWith(text));
 
-        // Mono's DataGridView does not make a row current by itself; a click on a row does.
+        // Makes the row current, as a click on it does.
         private void Select(int row) => Grid.CurrentCell = Grid.Rows[row].Cells[0];
 
         private static IEnumerable<Control> All(Control c) =>
