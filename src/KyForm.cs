@@ -174,10 +174,10 @@ namespace ObleRio
         protected Form ShotTarget;
 
         #region KYSHOT - proqramatik screenshot (ekran və "ObleRio haqqında" dialoqu üçün)
-        [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
+        [DllImport("dwmapi.dll")]
         private static extern int DwmGetWindowAttribute(IntPtr hwnd, int attr, out RECT rect, int size);
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         private struct RECT { public int L, T, R, B; }
         #endregion
 
