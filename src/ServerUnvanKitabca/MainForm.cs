@@ -75,8 +75,7 @@ namespace ObleRio.ServerUnvanKitabca
 
             // sag - form
             var side = new Panel { Dock = DockStyle.Right, Width = 320, BackColor = Ky.Back, Padding = new Padding(10, 0, 0, 0) };
-            TableLayoutPanel form;
-            form = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 2, AutoSize = true };
+            var form = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 2, AutoSize = true };
             form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 70));
             form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             AddRow("Ad:", _name);
