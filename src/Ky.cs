@@ -27,7 +27,7 @@ namespace ObleRio
         // squares of the brand colour.
         public static readonly Image Mark = Blank(48);
         public static readonly Image Logo = Blank(200);
-        public static readonly Icon AppIcon = Icon.FromHandle(((Bitmap)Blank(32)).GetHicon());
+        public static readonly Icon AppIcon = Icon.FromHandle(Blank(32).GetHicon());
 
         public static readonly string Version = typeof(Ky).Assembly.GetName().Version.ToString(3);
 
@@ -78,7 +78,7 @@ namespace ObleRio
             else Process.Start(url);
         }
 
-        private static Image Blank(int size)
+        private static Bitmap Blank(int size)
         {
             var b = new Bitmap(size, size);
             using (var g = Graphics.FromImage(b)) g.Clear(Red);
