@@ -37,7 +37,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J1_StartShowsTheWindowAndSaysTheCatalogueIsEmpty()
+        public void StartShowsTheWindowAndSaysTheCatalogueIsEmpty()
         {
             Start();
             Assert.Equal("Server Ünvan Kitabçası – ObleRio", _form.Text);
@@ -50,7 +50,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J2_AddSavesANewRecord_SavingAgainUpdatesIt_ABlankNameIsRefused()
+        public void AddSavesANewRecord_SavingAgainUpdatesIt_ABlankNameIsRefused()
         {
             WriteStore(A);
             Start();
@@ -73,7 +73,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J3_EditOverwritesTheSelectedRecord()
+        public void EditOverwritesTheSelectedRecord()
         {
             WriteStore(A, B);
             Start();
@@ -86,7 +86,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J4_DeleteAsksFirst_NoKeeps_NothingSelectedDoesNothing()
+        public void DeleteAsksFirst_NoKeeps_NothingSelectedDoesNothing()
         {
             WriteStore(A, B);
             Start();
@@ -102,7 +102,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J5_SearchKeepsMatchingRowsInAnyCase_AndTheSelectedRecord()
+        public void SearchKeepsMatchingRowsInAnyCase_AndTheSelectedRecord()
         {
             Start();
             Btn("Nümunə").PerformClick();
@@ -115,7 +115,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J6_CsvExport_QuotesEveryValue_RefusesEmpty_CancelWritesNothing()
+        public void CsvExport_QuotesEveryValue_RefusesEmpty_CancelWritesNothing()
         {
             Start();
             Assert.Equal("İxrac üçün server yoxdur.", Message(() => Btn("CSV").PerformClick(), "OK"));
@@ -133,7 +133,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J7_SampleDataIsWrittenOnlyByTheNextSave()
+        public void SampleDataIsWrittenOnlyByTheNextSave()
         {
             Start();
             Btn("Nümunə").PerformClick();
@@ -147,7 +147,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J8_RecordsComeBackOnTheNextStart_ShortLinesSkipped_AnUnreadableStoreIsKept()
+        public void RecordsComeBackOnTheNextStart_ShortLinesSkipped_AnUnreadableStoreIsKept()
         {
             Start();
             Fields[0].Text = "A";
@@ -174,7 +174,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J9_AboutOpensFromButtonLogoAndF1_ClosesWithBaglaEnterEsc()
+        public void AboutOpensFromButtonLogoAndF1_ClosesWithBaglaEnterEsc()
         {
             Start();
             var logo = All(_form).OfType<PictureBox>().Single();
@@ -199,7 +199,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         }
 
         [Fact]
-        public void J10_SiteLinkAndAboutButtonHandTheAddressToTheBrowser()
+        public void SiteLinkAndAboutButtonHandTheAddressToTheBrowser()
         {
             string opened = Path.Combine(_dir, "opened"), browser = Path.Combine(_dir, "browser.sh");
             File.WriteAllText(browser, "echo \"$1\" >> " + opened + "\n");
@@ -216,7 +216,7 @@ namespace ObleRio.ServerUnvanKitabca.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void J11_ScreenshotModeSavesAPngAndExits(bool about)
+        public void ScreenshotModeSavesAPngAndExits(bool about)
         {
             string png = Path.Combine(_dir, "shot.png");
             // The built program, not xunit's shadow copy of it: libdwmapi.so lies beside the former.
